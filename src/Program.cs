@@ -97,7 +97,7 @@ namespace OFMmonitor
                         // The message box blocks the run until the user clicks OK.
                         System.Windows.Forms.MessageBox.Show("Backup directory near or over warning size!" +
                             System.Environment.NewLine + "Currently " + dirGB.ToString() + " GB" + System.Environment.NewLine + 
-                            "Clicking OK will remove old backups until directory is less than " + dirGB.ToString() + " GB", 
+                            "Clicking OK will remove old backups until directory is less than " + bkupSizeLimit.ToString() + " GB", 
                             "Oops! File Manager", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
 
                         logit(0, 0, "backup directory near or over warning size!",
