@@ -109,11 +109,16 @@ namespace OFMmonitor
                         {
                             // Backups are removed one at a time, oldest first, and the folder is
                             // re-measured after each removal until it is at or under the limit.
+                            // A backup that can't be removed is skipped on the next pass.
+                            int skipped = 0;
                             do
                             {
                                 // The trailing separator is added here because deleteOldestFirst
                                 // appends "ofmFbkup\" directly.
-                                deleteOldestFirst(bkupDir + "\\");
+                                if (!deleteOldestFirst(bkupDir + "\\", skipped))
+                                {
+                                    skipped++;
+                                }
 
                                 dirSize = 0;
                                 foreach (string file in Directory.GetFiles(bkupDir + "\\ofmFbkup"))
@@ -235,7 +240,7 @@ namespace OFMmonitor
                         
             System.Threading.Thread.Sleep(500);
             _stpWatch.Stop();           
-            logit(0, 0, "none", "file check completed", "elapse time of " + _stpWatch.Elapsed.Seconds.ToString() + " seconds", "");
+            logit(0, 0, "none", "file check completed", "elapse time of " + ((int)_stpWatch.Elapsed.TotalSeconds).ToString() + " seconds", "");
             
 
         }
@@ -344,9 +349,8 @@ namespace OFMmonitor
                         // compare backups table for match
                         try
                         {
-                            // This counts backup rows with this hash across all files, not only
-                            // this FileID.
-                            duplicateFiles = _tblFileBkup.GetDataByCRC(fHash).Count;
+                            // Only this file's backup rows with this hash count.
+                            duplicateFiles = _tblFileBkup.GetDataByCRC(fHash).Select("FileID = " + currFileID).Length;
                         }
                         catch (Exception Ex)
                         {
@@ -754,9 +758,9 @@ namespace OFMmonitor
         }
 
         /// <summary>
-        /// Removes the single oldest backup. The caller passes the root with a trailing separator.
+        /// Removes the single oldest backup not skipped. The caller passes the root with a trailing separator.
         /// </summary>
-        private static void deleteOldestFirst(String workingDir)
+        private static bool deleteOldestFirst(String workingDir, int skip)
         {
 
             OFMdbDataSetTableAdapters.tblFileBackupTableAdapter _tblFileBkup = new OFMdbDataSetTableAdapters.tblFileBackupTableAdapter();
@@ -765,9 +769,9 @@ namespace OFMmonitor
 
 
 
-            // Takes only the first row of the oldest-first query. An empty table throws, which
-            // ends the caller's size loop through its catch.
-            DataRow _dataRow = _tblFileBkup.GetDataByOldestFirst().Rows[0];
+            // Takes the oldest row after the skipped ones, and returns whether it was removed.
+            // Running out of rows throws, which ends the caller's size loop through its catch.
+            DataRow _dataRow = _tblFileBkup.GetDataByOldestFirst().Rows[skip];
 
             String bkupName = _dataRow["BkupName"].ToString();
 
@@ -789,6 +793,7 @@ namespace OFMmonitor
                     _tblFileBkup.Delete(fileID, bkupID);
 
                     logit(bkupID, fileID, "", "backup deleted due to space quota", "", bkupName);
+                    return true;
                 }
                 catch (Exception Ex)
                 {
@@ -800,7 +805,7 @@ namespace OFMmonitor
                 }
             }
         
-            
+            return false;
         }
 
         /// <summary>

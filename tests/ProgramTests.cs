@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using Mono.Data.Sqlite;
 using Xunit;
 
@@ -86,16 +87,18 @@ namespace OFMmonitor.Tests
         }
 
         /// <summary>
-        /// A backup row and, when size is not negative, its file of that many bytes (sparse).
+        /// A backup row and, when size is not negative, its file of that many bytes (sparse), under
+        /// the given root or else the current one.
         /// </summary>
-        private void Backup(int backupID, DateTime lastMod, long size)
+        private void Backup(int backupID, DateTime lastMod, long size, string root = null)
         {
             string name = "9_" + backupID + ".ofmbk";
             Sql("INSERT INTO tblFileBackup (FileID, BackupID, BkupName, CRC, LastMod, WorkingDir) VALUES (9, @p0, @p1, @p2, @p3, @p4)",
-                backupID, name, "hash" + backupID, lastMod, _root + "\\");
+                backupID, name, "hash" + backupID, lastMod, (root ?? _root) + "\\");
             if (size >= 0)
             {
-                using (FileStream stream = File.Create(Path.Combine(_bkup, name)))
+                Directory.CreateDirectory(Path.Combine(root ?? _root, "ofmFbkup"));
+                using (FileStream stream = File.Create(Path.Combine(root ?? _root, "ofmFbkup", name)))
                 {
                     stream.SetLength(size);
                 }
@@ -131,6 +134,7 @@ namespace OFMmonitor.Tests
                     Thread.Sleep(300);
                 }
             });
+            dismisser.IsBackground = true;
             dismisser.Start();
             try
             {
@@ -214,6 +218,11 @@ namespace OFMmonitor.Tests
             Assert.Equal(3, BackupFiles().Count(name => name.EndsWith(".ofmbk")));
             Assert.Contains("first a.txt edited", aBackups.Select(name => File.ReadAllText(Path.Combine(_bkup, name))));
             Assert.Single(Notes(), "new version of file found");
+
+            File.WriteAllText(Path.Combine(folder, "a.txt"), "first b.txt");
+            Run();
+
+            Assert.Equal(3, Column("SELECT BkupName FROM tblFileBackup WHERE FileID = @p0", aID).Count);
         }
 
         [Fact]
@@ -238,13 +247,16 @@ namespace OFMmonitor.Tests
         public void SizeQuota_OverLimit_DeletesOldestUntilUnder()
         {
             Setting("bkupSizeLimit", "1");
+            string earlierRoot = Path.Combine(_root, "earlier");
+            Backup(0, DateTime.Now.AddDays(-4), 10, earlierRoot);
             Backup(1, DateTime.Now.AddDays(-3), 450000000);
             Backup(2, DateTime.Now.AddDays(-2), 450000000);
             Backup(3, DateTime.Now.AddDays(-1), 450000000);
 
-            Run();
+            Assert.True(Task.Run(() => Run()).Wait(TimeSpan.FromMinutes(2)), "the size check does not end");
 
-            Assert.Equal(new[] { "2", "3" }, Column("SELECT BackupID FROM tblFileBackup ORDER BY BackupID"));
+            Assert.Equal(new[] { "0", "2", "3" }, Column("SELECT BackupID FROM tblFileBackup ORDER BY BackupID"));
+            Assert.True(File.Exists(Path.Combine(earlierRoot, "ofmFbkup", "9_0.ofmbk")));
             Assert.Equal(new[] { "9_2.ofmbk", "9_3.ofmbk" }, BackupFiles().Where(name => name.EndsWith(".ofmbk")));
             Assert.Single(Notes(), "backup deleted due to space quota");
             Assert.Single(Column("SELECT Note FROM tblLog WHERE Error = @p0", "backup directory near or over warning size!"));
