@@ -93,12 +93,13 @@ namespace OFMmonitor.Tests
         private void Backup(int backupID, DateTime lastMod, long size, string root = null)
         {
             string name = "9_" + backupID + ".ofmbk";
+            root = root ?? _root;
             Sql("INSERT INTO tblFileBackup (FileID, BackupID, BkupName, CRC, LastMod, WorkingDir) VALUES (9, @p0, @p1, @p2, @p3, @p4)",
-                backupID, name, "hash" + backupID, lastMod, (root ?? _root) + "\\");
+                backupID, name, "hash" + backupID, lastMod, root + "\\");
             if (size >= 0)
             {
-                Directory.CreateDirectory(Path.Combine(root ?? _root, "ofmFbkup"));
-                using (FileStream stream = File.Create(Path.Combine(root ?? _root, "ofmFbkup", name)))
+                Directory.CreateDirectory(Path.Combine(root, "ofmFbkup"));
+                using (FileStream stream = File.Create(Path.Combine(root, "ofmFbkup", name)))
                 {
                     stream.SetLength(size);
                 }
