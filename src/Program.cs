@@ -11,7 +11,6 @@ namespace OFMmonitor
 {
     class Program
     {
-        private string _bakupDir = "ofmFbkup\\";
         private static string _workingDir = String.Empty;
         private static bool _logErrors = true;
 
@@ -268,7 +267,6 @@ namespace OFMmonitor
                 
                 return null;
             }
-            int cnt = _dataSet.tblMonitoredFiles.Count;
             
                     
             return _dataSet.tblMonitoredFiles;
@@ -284,11 +282,8 @@ namespace OFMmonitor
         {
 
             string filePath = String.Empty;
-            string fileHash = String.Empty;
             string fHash = String.Empty;
-            CRC32 crc = new CRC32();
 
-            OFMdbDataSet _dataSet = new OFMdbDataSet();
             OFMdbDataSetTableAdapters.tblFileBackupTableAdapter _tblFileBkup = new OFMdbDataSetTableAdapters.tblFileBackupTableAdapter();
 
             String newVerFolder = @"ofmFbkup\";
@@ -311,7 +306,6 @@ namespace OFMmonitor
                 if (File.Exists(filePath))
                 {
                     FileInfo lastMod = new FileInfo(filePath);
-                    String lastModStr = lastMod.LastWriteTime.ToString();
                     DateTime lastModDate = lastMod.LastWriteTime;
                     // A backup row that matches this FileID and the file's exact last-write time
                     // means the file is unchanged, so the hash is not computed.
@@ -463,7 +457,7 @@ namespace OFMmonitor
 
             // Rows dated before midnight of the cutoff day are deleted. With 30 days, that is
             // everything before the start of the day 30 days ago.
-            DateTime cutOff = System.DateTime.Now.Subtract(TimeSpan.FromDays(Convert.ToDouble(olderThanDays)));
+            DateTime cutOff = System.DateTime.Now.Subtract(TimeSpan.FromDays(olderThanDays));
 
             try
             {
@@ -498,7 +492,7 @@ namespace OFMmonitor
 
             String ofmBkupDir = @"ofmFbkup\";
 
-            DateTime cutOff = System.DateTime.Now.Subtract(TimeSpan.FromDays(Convert.ToDouble(olderThanDays)));
+            DateTime cutOff = System.DateTime.Now.Subtract(TimeSpan.FromDays(olderThanDays));
 
 
             // remove from database - first delete files
@@ -554,8 +548,6 @@ namespace OFMmonitor
             OFMdbDataSetTableAdapters.tblMonitoredFilesTableAdapter _tblMonFiles = new OFMdbDataSetTableAdapters.tblMonitoredFilesTableAdapter();
 
             OFMdbDataSetTableAdapters.tblFileBackupTableAdapter _tblFileBkup = new OFMdbDataSetTableAdapters.tblFileBackupTableAdapter();
-
-            OFMdbDataSetTableAdapters.tblAppSettingsTableAdapter _settings = new OFMdbDataSetTableAdapters.tblAppSettingsTableAdapter();
 
             String bkupDir = _workingDir + "\\";
             int dupCheck = 0;
@@ -895,10 +887,8 @@ namespace OFMmonitor
             String workingDir = _workingDir + "\\";
             String ofmWorkDir = @"ofmFbkup\";
 
-            bool result = false;
        
             FileInfo[] files = { };
-            var lastMod = (IEnumerable<FileInfo>)null; 
 
             DirectoryInfo dirInfo = new DirectoryInfo(workingDir + ofmWorkDir);
 
@@ -911,7 +901,6 @@ namespace OFMmonitor
                     throw new Exception("No OFM DB located");
                 }
 
-                files = new FileInfo[dirInfo.GetFiles("OFMdb*.sdf").Length];
                 files = dirInfo.GetFiles("OFMdb*");
 
             }
