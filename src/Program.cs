@@ -45,7 +45,7 @@ namespace OFMmonitor
             {
                 if (_logErrors)
                 {
-                    logit(0, 0, Ex.Message.ToString(), "clean db failed", "", "");
+                    logit(0, 0, Ex.Message, "clean db failed", "", "");
                 }
 
             }
@@ -66,7 +66,7 @@ namespace OFMmonitor
                 System.Threading.Thread.Sleep(500);
                 if (_logErrors)
                 {
-                    logit(0, 0, Ex.Message.ToString(), "file check failed", "", "tracked files or check changes");
+                    logit(0, 0, Ex.Message, "file check failed", "", "tracked files or check changes");
                 }
  
             }
@@ -141,7 +141,7 @@ namespace OFMmonitor
             {
                 if (_logErrors)
                 {
-                    logit(0, 0, Ex.Message.ToString(), "directory size check failed", "", "size warning");
+                    logit(0, 0, Ex.Message, "directory size check failed", "", "size warning");
                 }
             }
 
@@ -163,7 +163,7 @@ namespace OFMmonitor
             {
                 if (_logErrors)
                 {
-                    logit(0, 0, Ex.Message.ToString(), "cleanLogs() failed", "", "");
+                    logit(0, 0, Ex.Message, "cleanLogs() failed", "", "");
                 }
             }
 
@@ -190,7 +190,7 @@ namespace OFMmonitor
                 {
                     if (_logErrors)
                     {
-                        logit(0, 0, Ex.Message.ToString(), "cleanBackups() failed", "", "");
+                        logit(0, 0, Ex.Message, "cleanBackups() failed", "", "");
                     }
                 }
             }
@@ -206,7 +206,7 @@ namespace OFMmonitor
             {
                 if (_logErrors)
                 {
-                    logit(0, 0, Ex.Message.ToString(), "findNewFolders() failed", "", "");
+                    logit(0, 0, Ex.Message, "findNewFolders() failed", "", "");
                 }
             }
 
@@ -219,7 +219,7 @@ namespace OFMmonitor
             {
                 if (_logErrors)
                 {
-                    logit(0, 0, Ex.Message.ToString(), "findNewFiles() failed", "", "");
+                    logit(0, 0, Ex.Message, "findNewFiles() failed", "", "");
                 }
             }
 
@@ -232,7 +232,7 @@ namespace OFMmonitor
             {
                 if (_logErrors)
                 {
-                    logit(0, 0, Ex.Message.ToString(), "backupDB() failed", "", "");
+                    logit(0, 0, Ex.Message, "backupDB() failed", "", "");
                 }
             }
 
@@ -262,7 +262,7 @@ namespace OFMmonitor
 
                 if (_logErrors)
                 {
-                    logit(0, 0, Ex.Message.ToString(), "", "", "console app tblmonFiles.Fill(dataSet.tblMonitoredFiles)");
+                    logit(0, 0, Ex.Message, "", "", "console app tblmonFiles.Fill(dataSet.tblMonitoredFiles)");
                 }
                 
                 return null;
@@ -332,7 +332,7 @@ namespace OFMmonitor
                         {
                             if (_logErrors)
                             {
-                                logit(0, 0, Ex.Message.ToString(), "", filePath, "console app - on file open (for hash)");
+                                logit(0, 0, Ex.Message, "", filePath, "console app - on file open (for hash)");
                             }
                             // An unreadable file, for example one locked by another process, is
                             // skipped for this run and tried again on the next.
@@ -350,7 +350,7 @@ namespace OFMmonitor
                         {
                             if (_logErrors)
                             {
-                                logit(0, 0, Ex.Message.ToString(), "", "", "console app - on tblFileBkup.GetDataByCRC(fHash).Count");
+                                logit(0, 0, Ex.Message, "", "", "console app - on tblFileBkup.GetDataByCRC(fHash).Count");
                             }
                             continue;
                         }
@@ -362,7 +362,7 @@ namespace OFMmonitor
                             // well ya find the file and it hadnt changed
                             if (_logErrors)
                             {
-                                logit(0, 0, "none", "no change found via md5", "", filePath.ToString());
+                                logit(0, 0, "none", "no change found via md5", "", filePath);
                             }
                         }
 
@@ -371,7 +371,7 @@ namespace OFMmonitor
                             // prob shouldn't be here unless created files weren't cleaned up due to error
                             if (_logErrors)
                             {
-                                logit(0, 0, "console app - possible dup found", "", fHash.ToString(), filePath.ToString());
+                                logit(0, 0, "console app - possible dup found", "", fHash, filePath);
                             }
                         }
 
@@ -400,7 +400,7 @@ namespace OFMmonitor
                                 {
                                     if (_logErrors)
                                     {
-                                        logit(0, 0, Ex.Message.ToString(), "", "", "console app - could not copy new version");
+                                        logit(0, 0, Ex.Message, "", "", "console app - could not copy new version");
                                     }
                                 }
                                 // create tblFilebackup record for new backup file
@@ -413,7 +413,7 @@ namespace OFMmonitor
                                 {
                                     if (_logErrors)
                                     {
-                                        logit(0, 0, Ex.Message.ToString(), "", "", "tblFileBkup.Insert failed");
+                                        logit(0, 0, Ex.Message, "", "", "tblFileBkup.Insert failed");
                                     }
                                 }
 
@@ -424,7 +424,7 @@ namespace OFMmonitor
                             {
                                 if (_logErrors)
                                 {
-                                    logit(0, 0, Ex.Message.ToString(), "", "", "console app - new file backup failed");
+                                    logit(0, 0, Ex.Message, "", "", "console app - new file backup failed");
                                 }
  
                             }
@@ -434,14 +434,14 @@ namespace OFMmonitor
                     else
                     {
                         if(dealWithMd5)
-                            logit(0,0,"none", "no change found - md5 skipped", "", filePath.ToString());
+                            logit(0,0,"none", "no change found - md5 skipped", "", filePath);
                     }
 
                 }
                 else
                 {
                     if (dealWithMd5)
-                        logit(0, 0, "console app - file does not exist","", "", filePath.ToString());
+                        logit(0, 0, "console app - file does not exist","", "", filePath);
                 }
 
 
@@ -469,7 +469,7 @@ namespace OFMmonitor
             {
                 if (_logErrors)
                 {
-                    logit(0, 0, Ex.Message.ToString(), "", "", "console app - log clean failed");
+                    logit(0, 0, Ex.Message, "", "", "console app - log clean failed");
                 }
             }
 
@@ -511,7 +511,7 @@ namespace OFMmonitor
                         if (_logErrors)
                         {
                             logit(Convert.ToInt32(_dataRow["BackupID"].ToString()),
-                                0, Ex.Message.ToString(), "",
+                                0, Ex.Message, "",
                                 "", "console app - cleanBackups");
                         }
 
@@ -530,7 +530,7 @@ namespace OFMmonitor
             {
                 if (_logErrors)
                 {
-                    logit(0, 0, Ex.Message.ToString(), "", "", "console app - clean backups failed");
+                    logit(0, 0, Ex.Message, "", "", "console app - clean backups failed");
                 }
             }
 
@@ -591,7 +591,7 @@ namespace OFMmonitor
                             {
                                 if (_logErrors)
                                 {
-                                    logit(0, 0, Ex.Message.ToString(), "", thisFile, "console app - insert into monitored files");
+                                    logit(0, 0, Ex.Message, "", thisFile, "console app - insert into monitored files");
                                 }
                                 // Without its monitored-file row, no backup is made for this file.
                                 // It is retried on the next run.
@@ -617,7 +617,7 @@ namespace OFMmonitor
                             {
                                 if (_logErrors)
                                 {
-                                    logit(0, 0, Ex.Message.ToString(), "", thisFile, "console app - on file open (for hash)");
+                                    logit(0, 0, Ex.Message, "", thisFile, "console app - on file open (for hash)");
                                 }
                                 // If the hash cannot be computed, "x" is stored in its place, so
                                 // the first check by hash in checkChanges will not match it.
@@ -642,7 +642,7 @@ namespace OFMmonitor
                                 {
                                     if (_logErrors)
                                     {
-                                        logit(0, 0, Ex.Message.ToString(), "", thisFile, "console app - on file copy");
+                                        logit(0, 0, Ex.Message, "", thisFile, "console app - on file copy");
                                     }
                                 }
 
@@ -656,7 +656,7 @@ namespace OFMmonitor
                             {
                                 if (_logErrors)
                                 {
-                                    logit(0, 0, Ex.Message.ToString(), "", thisFile, "console app - found new file major error");
+                                    logit(0, 0, Ex.Message, "", thisFile, "console app - found new file major error");
                                 }
                             }
                    
@@ -698,7 +698,7 @@ namespace OFMmonitor
                     {
                         if (_logErrors)
                         {
-                            logit(0, 0, Ex.Message.ToString(), "", "", "no folder path exist in DB for a given folder id");
+                            logit(0, 0, Ex.Message, "", "", "no folder path exist in DB for a given folder id");
                         }
                         continue;
                     }
@@ -722,14 +722,14 @@ namespace OFMmonitor
                         {
                             // Folders are matched by full path, so an already-tracked subfolder is
                             // not added again.
-                            if (_tblFolderMon.GetDataByPath(_subDir.FullName.ToString()).Count < 1)
+                            if (_tblFolderMon.GetDataByPath(_subDir.FullName).Count < 1)
                             {
 
                                 int newFolderID = getNextFolderID();
 
-                                _tblFolderMon.Insert(newFolderID, _subDir.FullName.ToString());
+                                _tblFolderMon.Insert(newFolderID, _subDir.FullName);
 
-                                logit(0, newFolderID, "", "new sub-folder found", "", _subDir.Name.ToString() + " in " + _subDir.Parent.Name.ToString());
+                                logit(0, newFolderID, "", "new sub-folder found", "", _subDir.Name + " in " + _subDir.Parent.Name);
 
                             }
                         }
@@ -738,7 +738,7 @@ namespace OFMmonitor
                     {
                         if (_logErrors)
                         {
-                            logit(0, 0, Ex.Message.ToString(), "", "", "folder does not exist");
+                            logit(0, 0, Ex.Message, "", "", "folder does not exist");
                         }
                     }
                         
@@ -791,7 +791,7 @@ namespace OFMmonitor
                 {
                     if (_logErrors)
                     {
-                        logit(bkupID, fileID, Ex.Message.ToString(), "", "", "console app - deleteOldestFirst");
+                        logit(bkupID, fileID, Ex.Message, "", "", "console app - deleteOldestFirst");
                     }
 
                 }
@@ -922,7 +922,7 @@ namespace OFMmonitor
 
                     if (_logErrors)
                     {
-                        logit(0, 0, Ex2.Message.ToString(), "Could not backup OMF DB", "", "");
+                        logit(0, 0, Ex2.Message, "Could not backup OMF DB", "", "");
                     }
                 }
 
@@ -955,7 +955,7 @@ namespace OFMmonitor
 
                         if (_logErrors)
                         {
-                            logit(0, 0, Ex2.Message.ToString(), "Could not backup OMF DB", "", "");
+                            logit(0, 0, Ex2.Message, "Could not backup OMF DB", "", "");
                         }
                     }
                 
