@@ -290,12 +290,12 @@ namespace OFMmonitor
 
             int currFileID = 0;
             int duplicateFiles = 1;
-            bool dealWithMd5 = true;
+            bool logEachFile = true;
 
             // With more than 100 tracked files, the per-file "unchanged" and "missing" log entries
             // are skipped to keep the log small. Changes and errors are still logged.
             if (trackedFiles.Rows.Count > 100)
-                dealWithMd5 = false;
+                logEachFile = false;
 
             foreach (OFMdbDataSet.tblMonitoredFilesRow _monFiles in trackedFiles)
             {
@@ -433,14 +433,14 @@ namespace OFMmonitor
 
                     else
                     {
-                        if(dealWithMd5)
+                        if(logEachFile)
                             logit(0,0,"none", "no change found - md5 skipped", "", filePath);
                     }
 
                 }
                 else
                 {
-                    if (dealWithMd5)
+                    if (logEachFile)
                         logit(0, 0, "console app - file does not exist","", "", filePath);
                 }
 
@@ -847,15 +847,15 @@ namespace OFMmonitor
                
                 String thisFile = _allFiles[i];
                 FileInfo thisInfo = new FileInfo(thisFile);
-                String thisFifo = thisInfo.Name;
+                String thisFileName = thisInfo.Name;
                 
-               if (_tblFileBkup.GetDataByBackupName(thisFifo).Count == 0)
+               if (_tblFileBkup.GetDataByBackupName(thisFileName).Count == 0)
                 {
                     // Database copies made by backupDB have no backup row, and this name check
                     // keeps them from being deleted.
-                    if (!thisFifo.Contains("OFMdb"))
+                    if (!thisFileName.Contains("OFMdb"))
                     {
-                        logit(0, 0, thisFifo + " does not exist in DB, deleting physical file", "",
+                        logit(0, 0, thisFileName + " does not exist in DB, deleting physical file", "",
                             "", _workingDir);
                         try
                         {
@@ -931,11 +931,11 @@ namespace OFMmonitor
             }
 
             // check to see if most recent backup needs to be created
-            foreach (FileInfo intMod in files)
+            foreach (FileInfo dbCopy in files)
             {
                 // Age is judged by creation date, compared at day granularity. The new copy is
                 // made before the old one is deleted, so at least one copy exists throughout.
-                if (intMod.CreationTime.Date <= (DateTime.Now - TimeSpan.FromDays(5.00)).Date)
+                if (dbCopy.CreationTime.Date <= (DateTime.Now - TimeSpan.FromDays(5.00)).Date)
                 {
                     
                     FileInfo oldDb = new FileInfo(workingDir + "OFMdb.sdf");
@@ -945,7 +945,7 @@ namespace OFMmonitor
                         oldDb.CopyTo(workingDir + ofmWorkDir + "OFMdb_" +
                         DateTime.Now.Month + DateTime.Now.Day + DateTime.Now.Year + ".sdf");
 
-                        intMod.Delete();
+                        dbCopy.Delete();
 
                         logit(0, 0, "none", "OMF Database was backuped", "", "");
 
@@ -978,8 +978,8 @@ namespace OFMmonitor
 
             do
             {
-                // Next(999999) returns a value from 0 to 998998... no, from 0 to 999998. Draws are
-                // repeated until an unused ID comes up, and each draw costs one query.
+                // Next(999999) returns a value from 0 to 999998. Draws are repeated until an
+                // unused ID comes up, and each draw costs one query.
                 nextMon = rnd.Next(999999);
             } while (_tbl.GetDataByFileID(nextMon).Count != 0);
 
